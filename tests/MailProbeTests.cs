@@ -10,7 +10,7 @@ namespace DalveTor.Tests
 
         private static ServerPreset Server(string smtpSecurity, int smtpPort)
         {
-            ServerPreset server = ServerCatalog.Default().Servers[0].Clone();
+            ServerPreset server = ServerCatalog.Default().Servers[0];
             server.ImapHost = server.PopHost = server.SmtpHost = "localhost";
             server.ImapPort = 10993; server.PopPort = 10995;
             server.SmtpPort = smtpPort; server.SmtpSecurity = smtpSecurity;
