@@ -6,13 +6,9 @@ using System.Linq;
 using System.Net.Mail;
 using System.Reflection;
 using System.Security.Authentication;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace DalveTor
@@ -184,8 +180,8 @@ namespace DalveTor
         {
             Exception root = ex.GetBaseException();
             if (root is AuthenticationException) return "Die TLS-Verbindung konnte nicht hergestellt werden. Servername, Port und Zertifikat prüfen. " + root.Message;
-            if (root is System.UnauthorizedAccessException) return "Zugriff verweigert. " + root.Message;
-            if (root is System.IO.IOException) return root.Message;
+            if (root is UnauthorizedAccessException) return "Zugriff verweigert. " + root.Message;
+            if (root is IOException) return root.Message;
             return root.Message.Length > 300 ? root.Message.Substring(0, 300) : root.Message;
         }
 
