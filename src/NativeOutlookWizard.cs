@@ -192,15 +192,15 @@ namespace DalveTor
                         {
                             enabled = true;
                             int handleValue = button.Current.NativeWindowHandle;
-                            IntPtr button32 = new IntPtr(handleValue);
-                            if (handleValue != 0 && IsWindow(button32))
+                            IntPtr buttonHandle = new IntPtr(handleValue);
+                            if (handleValue != 0 && IsWindow(buttonHandle))
                             {
                                 win32Control = true;
-                                if (IsWindowEnabled(button32))
+                                if (IsWindowEnabled(buttonHandle))
                                 {
                                     int rootHandle = root.Current.NativeWindowHandle;
                                     if (rootHandle != 0) SetForegroundWindow(new IntPtr(rootHandle));
-                                    if (PostMessage(button32, BmClick, IntPtr.Zero, IntPtr.Zero)) return;
+                                    if (PostMessage(buttonHandle, BmClick, IntPtr.Zero, IntPtr.Zero)) return;
                                 }
                             }
                             else if (root.Current.IsEnabled && !button.Current.IsOffscreen)
